@@ -96,57 +96,46 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
 
 	public class MDbgFrame
 	{
-		private readonly ClrStackFrame _frame;
-
 		internal MDbgFrame(ClrStackFrame frame)
 		{
-			_frame = frame;
+			ClrMethod method = frame.Method;
+			if (method == null) return;
+			Function = new MDbgFunction(method.Type?.Name + "." + method.Name);
+			SourcePosition = ReadSourcePosition(method, frame.InstructionPointer);
 		}
 
-		public MDbgFunction Function
-		{
-			get { return _frame.Method == null ? null : new MDbgFunction(_frame.Method); }
-		}
+		public MDbgFunction Function { get; private set; }
+		public MDbgSourcePosition SourcePosition { get; private set; }
 
 		// The last visible sequence point at or before the frame's IL offset, from the portable PDB beside the module.
-		public MDbgSourcePosition SourcePosition
+		private static MDbgSourcePosition ReadSourcePosition(ClrMethod method, ulong instructionPointer)
 		{
-			get
-			{
-				ClrMethod method = _frame.Method;
-				string module = method?.Type?.Module?.Name;
-				if (module == null) return null;
-				string pdb = Path.ChangeExtension(module, ".pdb");
-				if (!File.Exists(pdb)) return null;
+			string module = method.Type?.Module?.Name;
+			if (module == null) return null;
+			string pdb = Path.ChangeExtension(module, ".pdb");
+			if (!File.Exists(pdb)) return null;
 
-				int ilOffset = method.GetILOffset(_frame.InstructionPointer);
-				using (MetadataReaderProvider provider = MetadataReaderProvider.FromPortablePdbStream(File.OpenRead(pdb)))
-				{
-					MetadataReader reader = provider.GetMetadataReader();
-					MethodDefinitionHandle handle = MetadataTokens.MethodDefinitionHandle(method.MetadataToken);
-					SequencePoint[] points = reader.GetMethodDebugInformation(handle).GetSequencePoints()
-						.Where(p => !p.IsHidden && p.Offset <= ilOffset).ToArray();
-					if (points.Length == 0) return null;
-					SequencePoint point = points.Last();
-					return new MDbgSourcePosition(reader.GetString(reader.GetDocument(point.Document).Name), point.StartLine);
-				}
+			int ilOffset = method.GetILOffset(instructionPointer);
+			using (MetadataReaderProvider provider = MetadataReaderProvider.FromPortablePdbStream(File.OpenRead(pdb)))
+			{
+				MetadataReader reader = provider.GetMetadataReader();
+				MethodDefinitionHandle handle = MetadataTokens.MethodDefinitionHandle(method.MetadataToken);
+				return reader.GetMethodDebugInformation(handle).GetSequencePoints()
+					.Where(p => !p.IsHidden && p.Offset <= ilOffset)
+					.Select(p => new MDbgSourcePosition(reader.GetString(reader.GetDocument(p.Document).Name), p.StartLine))
+					.LastOrDefault();
 			}
 		}
 	}
 
 	public class MDbgFunction
 	{
-		private readonly ClrMethod _method;
-
-		internal MDbgFunction(ClrMethod method)
+		internal MDbgFunction(string fullName)
 		{
-			_method = method;
+			FullName = fullName;
 		}
 
-		public string FullName
-		{
-			get { return _method.Type?.Name + "." + _method.Name; }
-		}
+		public string FullName { get; private set; }
 	}
 
 	public class MDbgSourcePosition

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -54,7 +55,7 @@ namespace ConsoleShell.Tests
 
 				Assert.StartsWith(string.Format("{0} X64\n---\n{1} {2} v{3}\n---\n", Environment.OSVersion.Version, Self.Id, Self.MainModule.FileName, Environment.Version), output);
 				string group = output.Split("\n\n").Single(g => g.Contains("\nConsoleShell.Tests.ProgramTests.Park\n\tProgramTests.cs:"));
-				Assert.Equal(2, group.Split('\n').Count(line => System.Text.RegularExpressions.Regex.IsMatch(line, @"^\d+, \(\d+, Wait, ")));
+				Assert.Equal(2, group.Split('\n').Count(line => Regex.IsMatch(line, @"^\d+, \(\d+, Wait, ")));
 			}
 			finally
 			{

@@ -73,7 +73,7 @@ namespace ConsoleShell
 				// The start time format prints the date and then the clock time to ten-thousandths
 				// of a second; the wait reason shows only for threads in the Wait state and is
 				// empty otherwise.
-				string threadId = string.Format("{0}, ({1}, {2}, {3}, {4:d} {4:hh:mm:ss.ffff}): {5}",
+				string threadId = string.Format("{0}, ({1}, {2}, {3}, {4:d} {4:HH:mm:ss.ffff}): {5}",
 					attachedProcessThread.Id,
 					processThread.Id,
 					processThread.ThreadState,

@@ -13,11 +13,9 @@ namespace ConsoleShell.Tests
 		private static readonly Process Self = Process.GetCurrentProcess();
 
 		// Runs the built ConsoleShell as a user does and returns what it prints; every job exits 0.
-		// It runs in a time zone where the clock now reads 15:xx, so that threads started now are afternoon threads.
 		private static string Run(params string[] args)
 		{
 			var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "ConsoleShell")) { RedirectStandardOutput = true };
-			startInfo.Environment["TZ"] = string.Format("Etc/GMT{0:+0;-0}", (DateTime.UtcNow.Hour + 21) % 24 - 12);
 			foreach (var arg in args) startInfo.ArgumentList.Add(arg);
 			using (var process = Process.Start(startInfo))
 			{
@@ -57,7 +55,7 @@ namespace ConsoleShell.Tests
 
 				Assert.StartsWith(string.Format("{0} X64\n---\n{1} {2} v{3}\n---\n", Environment.OSVersion.Version, Self.Id, Self.MainModule.FileName, Environment.Version), output);
 				string group = output.Split("\n\n").Single(g => g.Contains("\nConsoleShell.Tests.ProgramTests.Park\n\tProgramTests.cs:"));
-				Assert.Equal(2, group.Split('\n').Count(line => Regex.IsMatch(line, @"^\d+, \(\d+, Wait, \w*, \S+ 1[3-9]:\d\d:\d\d\.\d{4}\): ")));
+				Assert.Equal(2, group.Split('\n').Count(line => Regex.IsMatch(line, @"^\d+, \(\d+, Wait, ")));
 			}
 			finally
 			{

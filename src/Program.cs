@@ -13,18 +13,18 @@ namespace ConsoleShell
 		{
 			var processIds = new List<int>();
 			var processNames = new List<string>();
-			foreach (var modifier in args)
+			foreach (var argument in args)
 			{
 				int processId;
 				// A numeric argument is always treated as a process id, so a process whose name is
 				// all digits cannot be selected by name.
-				if (int.TryParse(modifier, out processId))
+				if (int.TryParse(argument, out processId))
 				{
 					processIds.Add(processId);
 				}
 				else
 				{
-					processNames.Add(modifier);
+					processNames.Add(argument);
 				}
 			}
 			ProcessIds = processIds.ToArray();

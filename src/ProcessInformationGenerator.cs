@@ -61,7 +61,7 @@ namespace ConsoleShell
 			// group threads which have the same stack trace
 			Dictionary<string, List<string>> threadInfos = new Dictionary<string, List<string>>();
 
-			foreach (MDbgThread attachedProcessThread in attachedProcess.Threads.Cast<MDbgThread>())
+			foreach (MDbgThread attachedProcessThread in attachedProcess.Threads)
 			{
 				if (!processThreadsById.ContainsKey(attachedProcessThread.Id))
 				{

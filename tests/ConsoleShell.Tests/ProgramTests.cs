@@ -12,7 +12,7 @@ namespace ConsoleShell.Tests
 	{
 		private static readonly Process Self = Process.GetCurrentProcess();
 
-		// Runs the built ConsoleShell as a user does and returns what it prints; every job exits 0.
+		// Runs the built ConsoleShell as a user does and returns what it prints; both modes exit 0.
 		private static string Run(params string[] args)
 		{
 			var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "ConsoleShell")) { RedirectStandardOutput = true };
